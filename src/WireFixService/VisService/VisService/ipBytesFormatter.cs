@@ -1,0 +1,12 @@
+using System;
+
+namespace VisService
+{
+    static class ipBytesFormatter
+    {
+        public static string Format(byte[] ip)
+        {
+            return String.Join(".", ip);
+        }
+    }
+}
