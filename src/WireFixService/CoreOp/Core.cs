@@ -18,7 +18,7 @@ namespace CoreOp
         {
             var now = new Dictionary<string, byte[]>();
             foreach (var ip in ips)
-                now[String.Join(".", ip)] = ip;
+                now[ipBytesFormatter.Format(ip)] = ip;
 
             lock (sync)
             {

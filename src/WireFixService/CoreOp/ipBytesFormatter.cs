@@ -1,8 +1,8 @@
 using System;
 
-namespace VisService
+namespace CoreOp
 {
-    static class ipBytesFormatter
+    public static class ipBytesFormatter
     {
         public static string Format(byte[] ip)
         {
