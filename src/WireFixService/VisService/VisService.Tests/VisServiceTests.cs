@@ -111,20 +111,22 @@ public class VisServiceTests
     {
         new Thread(InterfaceTrack.VersionHttpServer) { IsBackground = true }.Start();
         var version = typeof(InterfaceTrack).Assembly.GetName().Version;
-        for (var i = 0; ; i++)
+        for (int i = 0, served = 0; served < 2; i++) // the second request reuses the kept-alive connection
         {
             try
             {
-                using (var response = (HttpWebResponse)WebRequest.Create("http://127.6.13.1:13613/").GetResponse())
+                var request = WebRequest.Create("http://127.6.13.1:13613/");
+                request.Timeout = 5000;
+                using (var response = (HttpWebResponse)request.GetResponse())
                 using (var body = new StreamReader(response.GetResponseStream()))
                 {
                     Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                     Assert.Equal("application/x-javascript", response.ContentType);
                     Assert.Equal("window._wifree_version = '" + version + "';", body.ReadToEnd());
-                    return;
+                    served++;
                 }
             }
-            catch (WebException) when (i < 50) { Thread.Sleep(100); }
+            catch (WebException) when (served == 0 && i < 50) { Thread.Sleep(100); }
         }
     }
 

@@ -73,6 +73,7 @@ namespace VisService
 
                         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                         context.Response.OutputStream.Flush();
+                        context.Response.Close();
                     }
                     catch (Exception e)
                     {
