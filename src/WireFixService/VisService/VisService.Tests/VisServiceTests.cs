@@ -93,14 +93,14 @@ public class VisServiceTests
         ((ICommunicationObject)Subscribe(new Tray())).Abort();
         var rescanned = false;
         Action scan = () => rescanned = true;
-        ServiceImplementation.scanDemond += scan;
+        ServiceImplementation.scanDemand += scan;
 
         var before = DateTime.Now.Ticks;
         Assert.InRange(client.Ping(), before, DateTime.Now.Ticks);
         client.RescanConnection();
         ServiceImplementation.Changed(true, "192.0.2.9");
 
-        ServiceImplementation.scanDemond -= scan;
+        ServiceImplementation.scanDemand -= scan;
         Assert.True(rescanned);
         Assert.True(tray.Receives("True 192.0.2.9"));
         host.Close();

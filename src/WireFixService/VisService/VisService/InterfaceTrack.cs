@@ -34,15 +34,15 @@ namespace VisService
         {
             Core = new Core(Change);
 
-            CheckInteface();
+            CheckInterface();
 
-            NetworkChange.NetworkAddressChanged += (s, e1) => CheckInteface();
+            NetworkChange.NetworkAddressChanged += (s, e1) => CheckInterface();
 
             
 
-            ServiceImplementation.scanDemond += () =>
+            ServiceImplementation.scanDemand += () =>
             {
-                CheckInteface(); 
+                CheckInterface(); 
             };
 
             new Thread(VersionHttpServer).Start();
@@ -85,7 +85,7 @@ namespace VisService
             }
         }
 
-        void CheckInteface()
+        void CheckInterface()
         {
             NetworkInterface[] adapters;
 

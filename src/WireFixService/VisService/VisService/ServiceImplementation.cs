@@ -10,7 +10,7 @@ using System.Threading.Tasks;
     AutomaticSessionShutdown = false)]
 class ServiceImplementation : IServiceNotify
 {
-    static readonly List<IClientCallback> TarysChanel = new List<IClientCallback>();
+    static readonly List<IClientCallback> TrayChannels = new List<IClientCallback>();
     static string lastIp;
     static bool state;
 
@@ -21,21 +21,21 @@ class ServiceImplementation : IServiceNotify
         Task.Factory.StartNew(() =>
             {
                 callback.CallToTray(state, lastIp);
-                TarysChanel.Add(callback);
+                TrayChannels.Add(callback);
             });
     }
 
     public void UnSubscribeClient()
     {
         var callback = OperationContext.Current.GetCallbackChannel<IClientCallback>();
-        TarysChanel.Remove(callback);
+        TrayChannels.Remove(callback);
     }
 
     public void RescanConnection()
     {
-        if (scanDemond != null)
+        if (scanDemand != null)
         {
-            scanDemond();
+            scanDemand();
         }
     }
 
@@ -44,21 +44,21 @@ class ServiceImplementation : IServiceNotify
         lastIp = ip;
         state = _state;
 
-        for(int i= TarysChanel.Count - 1; i > -1; i--)
+        for(int i= TrayChannels.Count - 1; i > -1; i--)
         {
             try
             {
-                TarysChanel[i].CallToTray(state, ip);
+                TrayChannels[i].CallToTray(state, ip);
             }
             catch(Exception e)
             {
                 //The client seems to be closing. Remove it from list.
-                TarysChanel.RemoveAt(i);
+                TrayChannels.RemoveAt(i);
             }
         }
     }
 
-    public static event Action scanDemond;
+    public static event Action scanDemand;
 
     public long Ping()
     {
