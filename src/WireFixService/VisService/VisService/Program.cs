@@ -10,13 +10,13 @@ namespace VisService
         static void Main()
         {
 
-            string watch = "WiFreeService[3]";
-            if (!EventLog.SourceExists(watch))
+            string source = "WiFreeService[3]";
+            if (!EventLog.SourceExists(source))
             {
-                EventLog.CreateEventSource(watch, "Application");
+                EventLog.CreateEventSource(source, "Application");
             }
 
-            Trace.Listeners.Add(new EventLogTraceListener(watch));
+            Trace.Listeners.Add(new EventLogTraceListener(source));
             Trace.WriteLine("start exe");
 
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
