@@ -47,9 +47,7 @@ namespace VisService
 
             Trace.TraceError("gloval service error. " + e.ToString());
 
-            var logString = e.ToString();
-
-            File.WriteAllText(@"c:\WiFreeError.txt", logString);
+            File.WriteAllText(@"c:\WiFreeError.txt", e.ToString());
         }
     }
 
